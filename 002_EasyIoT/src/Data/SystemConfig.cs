@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Xml.Serialization;
 using GenericDriver;
 using WebGateway;
+using SMSGateway;
 
 namespace EasyIoT.Data
 {

@@ -5,7 +5,7 @@ using System.IO;
 using System.Text;
 using System.Web;
 using Newtonsoft.Json;
-using Utility;
+using EasyIoT.Utility;
 using WebGateway;
 using SystemLogger;
 using GenericDriver;
