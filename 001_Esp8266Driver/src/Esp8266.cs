@@ -33,6 +33,7 @@ namespace Esp8266Driver
 
         private Thread _workerTask;
         private Thread _cleanerTask;
+        private TcpListener _listener;
 
         public LockedList<string> NewNodes { get; set; }
 
@@ -284,9 +285,10 @@ namespace Esp8266Driver
 
             try
             {
-                // Stopping each client's read is meant to close the node connections. Exceptions
-                // are swallowed so the thread shutdown below still runs.
-                for (int i = 0; i < ClientList.Count; i++)
+                // Stopping each client's read closes the node connections. StopRead takes the
+                // client off ClientList, so the list is walked from its end. Exceptions are
+                // swallowed so the thread shutdown below still runs.
+                for (int i = ClientList.Count - 1; i >= 0; i--)
                 {
                     ClientHandler ch = ClientList[i];
                     ch.StopRead();
@@ -304,8 +306,13 @@ namespace Esp8266Driver
             int times = 0;
             try
             {
-                // The worker can sit blocked in AcceptSocket, so it may not notice _isRunning and
-                // is aborted after the wait.
+                // The worker can sit blocked in AcceptSocket. Stopping the listener ends that
+                // call, closes the port and lets the worker see _isRunning; an abort after the
+                // wait remains the fallback, as aborting the thread leaves the port open.
+                if (_listener != null)
+                {
+                    _listener.Stop();
+                }
                 while (_workerTask != null && (times < 20 && _workerTask.IsAlive))
                 {
                     Thread.Sleep(50);
@@ -416,6 +423,7 @@ namespace Esp8266Driver
                     listener = new TcpListener(IPAddress.Any, Settings.Port);
                     listener.Start();
                     counter = 5;
+                    _listener = listener;
                 }
                 catch
                 {
