@@ -111,7 +111,7 @@ namespace Esp8266Driver
                         if (message == null)
                             break;
                         _lastReceived = DateTime.UtcNow;
-                        call(() => process(message));
+                        process(message);
                     }
                 }
             }
@@ -124,22 +124,35 @@ namespace Esp8266Driver
         }
 
         /// <summary>
-        /// A new sender makes it the node of this connection. Id requests are answered here, and
-        /// so are presentations while InclusionMode is on; every other frame goes to the driver.
+        /// A new sender makes it the node of this connection: the node is reported connected and
+        /// gets the commands queued for it.
         /// </summary>
         private void process(Esp8266Message message)
         {
             Esp8266Message.MessageHeader header = message.Msg.Header;
-            if (header.Sender != NO_NODE_ID && header.Sender != NodeId)
-            {
-                if (NodeId != NO_NODE_ID)
-                    _driver.DisconenctNode(NodeId);
+            ushort previous = NodeId;
+            if (header.Sender != NO_NODE_ID)
                 NodeId = header.Sender;
+            call(() => dispatch(message));
+
+            // Done after the frame, so a module the frame has just included is reported too.
+            if (NodeId != previous)
+            {
+                if (previous != NO_NODE_ID)
+                    call(() => _driver.DisconenctNode(previous));
                 log(SystemLogger.Logger.LogLevel.Info, "Node " + NodeId + " connected");
-                _driver.ConnectNode(NodeId);
+                call(() => _driver.ConnectNode(NodeId));
                 sendQueued();
             }
+        }
 
+        /// <summary>
+        /// Id requests are answered here, and so are presentations while InclusionMode is on;
+        /// every other frame goes to the driver.
+        /// </summary>
+        private void dispatch(Esp8266Message message)
+        {
+            Esp8266Message.MessageHeader header = message.Msg.Header;
             if (header.Command == (byte)Esp8266Message.CommandType.C_INTERNAL &&
                 header.Type == (byte)Esp8266Message.DataType.I_ID_REQUEST)
             {
@@ -196,8 +209,8 @@ namespace Esp8266Driver
         }
 
         /// <summary>
-        /// Runs a step whose failure (a throwing event handler, a failed write) is logged and
-        /// must not end the connection.
+        /// Runs a step whose failure (a throwing event handler, for one) is logged and does not
+        /// end the connection.
         /// </summary>
         private void call(Action action)
         {
