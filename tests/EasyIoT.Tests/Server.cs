@@ -16,7 +16,10 @@ namespace EasyIoT.Tests
     public class Server : IDisposable
     {
         public readonly string Dir;
-        public readonly int Port;
+        /// <summary>
+        /// The HTTP port that Start waits on and requests go to; set it after moving the server.
+        /// </summary>
+        public int Port;
         public readonly int SslPort;
         public readonly StringBuilder Output = new StringBuilder();
         private Process _process;
