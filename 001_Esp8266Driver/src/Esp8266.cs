@@ -452,11 +452,6 @@ namespace Esp8266Driver
                     ClientHandler clientHandler = new ClientHandler(socket, this);
                     clientHandler.StartRead();
                 }
-                catch (ThreadAbortException)
-                {
-                    // disconnect aborts this thread, so the Stop below is never reached.
-                    if (listener != null) listener.Stop();
-                }
                 catch
                 {
                 }
