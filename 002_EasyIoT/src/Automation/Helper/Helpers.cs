@@ -1,3 +1,6 @@
+using System;
+using GenericDriver;
+
 namespace EasyIoT.Automation.Helper
 {
     /// <summary>
@@ -23,6 +26,15 @@ namespace EasyIoT.Automation.Helper
             _easyIoTService = easyIoTService;
             _programContainer = programContainer;
         }
+
+        /// <summary>
+        /// Sets the handler the automation engine calls with every module change while the program
+        /// is enabled; null removes it.
+        /// </summary>
+        public void ModuleChangedHandler(Func<object, Module, DriverPropertyChangedData, bool> handler)
+        {
+            _programContainer.ModuleChangedHandler = handler;
+        }
     }
 
     public class DriverHelper
@@ -32,6 +44,15 @@ namespace EasyIoT.Automation.Helper
         public DriverHelper(EasyIoTService easyIoTService)
         {
             _easyIoTService = easyIoTService;
+        }
+
+        /// <summary>
+        /// Sends a command (for example ControlOn, ControlOff or ControlLevel with its value) to a
+        /// module of a driver; answers what the driver answers.
+        /// </summary>
+        public string ProcessCommand(string domain, string address, string command, string value)
+        {
+            return _easyIoTService.ProcessDriverCommad(domain, address, command, value);
         }
     }
 
