@@ -60,11 +60,11 @@ namespace EasyIoT.Tests
         }
 
         /// <summary>
-        /// Switches a module as a user does. (Config/Driver until the Control API is in.)
+        /// Switches a module as a user does.
         /// </summary>
         public static void Switch(Server s, string address, string command)
         {
-            Assert.Equal("1", Server.Simple(s.Get("Config/Driver/Virtual/" + command + "/" + address)));
+            Assert.Equal("1", Server.Simple(s.Get("Control/Module/Virtual/" + address + "/" + command)));
         }
     }
 
