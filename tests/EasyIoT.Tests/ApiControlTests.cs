@@ -63,6 +63,36 @@ namespace EasyIoT.Tests
         }
 
         [Fact]
+        public void ControlOfAnEsp8266ModuleReachesTheNodeStandIn()
+        {
+            int port = Server.FreePort();
+            Assert.Equal(port.ToString(), Simple("Config/Driver/Esp8266/SetPort/" + port));
+            Assert.Equal("1", Simple("Config/Driver/Esp8266/SetIsEnabled/1"));
+            Assert.Equal("1", Simple("Config/Module/Update", "{\"Domain\":\"Esp8266\",\"Address\":\"N7S0\",\"DeviceType\":3,\"Properties\":[]}"));
+            var output = new StringBuilder();
+            var node = new System.Diagnostics.Process();
+            node.StartInfo = new System.Diagnostics.ProcessStartInfo("python3", "stubs/esp8266_node.py --node-id 7 --device-type DigitalOutput --values 0 --port " + port)
+            {
+                WorkingDirectory = Server.RepoRoot,
+                UseShellExecute = false,
+                RedirectStandardOutput = true
+            };
+            node.OutputDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); };
+            node.Start();
+            node.BeginOutputReadLine();
+            try
+            {
+                Assert.Equal("1", Simple("Control/Module/Esp8266/N7S0/ControlOn"));
+                Assert.True(Server.WaitFor(() => { lock (output) return output.ToString().Contains("received: node 7 sensor 0 command 1 digital output = 1"); }, 10000), output.ToString());
+                Assert.Equal("1", _fixture.Value("N7S0", "Status.Connection"));
+            }
+            finally
+            {
+                node.Kill();
+            }
+        }
+
+        [Fact]
         public void EventStreamSendsNewChangesAndResumesAfterTheLastEventId()
         {
             AddModule("E1", 3, "");
