@@ -175,5 +175,17 @@ namespace EasyIoT.Tests
             Assert.True(Server.WaitFor(() => Chart("H1", "Month").Length == 3, 5000), string.Join(",", Chart("H1", "Month")));
             Assert.Equal(new[] { "60", "70", "70" }, Chart("H1", "Month"));
         }
+
+        [Fact]
+        public void AveragedPropertyGetsOneAveragedRowPerInterval()
+        {
+            AddModule("H3", 10, "{\"Name\":\"Sensor.DimmerLevel\",\"Value\":\"0\",\"LogToDatabase\":true,\"AvreageInterval\":1}");
+            Assert.Equal("1", Simple("Control/Module/Virtual/H3/ControlLevel/10"));
+            Assert.Equal("1", Simple("Control/Module/Virtual/H3/ControlLevel/20"));
+
+            // The interval is in minutes: the average of 10 and 20 is written once it has passed.
+            Assert.True(Server.WaitFor(() => Chart("H3", "All")[0] == "15", 150000), string.Join(",", Chart("H3", "All")));
+            Assert.Equal(new[] { "15", "20" }, Chart("H3", "All"));
+        }
     }
 }
