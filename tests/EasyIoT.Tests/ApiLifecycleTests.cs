@@ -25,6 +25,10 @@ namespace EasyIoT.Tests
                 server.EditConfig(root => root.Element("Drivers").Add(
                     new XElement("Driver", new XElement("Domain", "Virtual"), new XElement("Enabled", "true"))));
                 server.Start();
+                foreach (string folder in new[] { "log", "config", "programs" })
+                    Assert.True(Directory.Exists(Path.Combine(server.Dir, folder)), folder);
+                string serverId = XDocument.Load(server.ConfigFile).Root.Element("ServerId").Value;
+                Assert.NotEmpty(serverId);
                 Assert.Equal("1", Server.Simple(server.Get("Config/Driver/Virtual/GetIsEnabled")));
                 Assert.Equal("0", Server.Simple(server.Get("Config/Driver/Esp8266/GetIsEnabled")));
 
@@ -38,6 +42,7 @@ namespace EasyIoT.Tests
                 Assert.Equal("1", Server.Simple(server.Get("Config/General/ShutdownServer")));
                 Assert.True(Server.WaitFor(() => server.HasExited, 15000), server.Log);
                 Assert.Equal("true", DriverEnabled(server, "Virtual"));
+                Assert.Equal(serverId, XDocument.Load(server.ConfigFile).Root.Element("ServerId").Value);
             }
         }
 
