@@ -94,17 +94,8 @@ namespace EasyIoT.Tests
                 // configuration folder of this server's own.
                 Run("makecert", "-r -n CN=127.0.0.1 -sv easyiot.pvk easyiot.cer", server.Dir);
                 Run("httpcfg", "-add -port " + sslPort + " -pvk easyiot.pvk -cert easyiot.cer", server.Dir);
-                string oldConfigHome = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
-                Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", server.Dir);
                 server.Port = port;
-                try
-                {
-                    server.Start();
-                }
-                finally
-                {
-                    Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", oldConfigHome);
-                }
+                server.Start(configHome: server.Dir);
 
                 Response redirect = server.Get("Config/Webinterface/IsAdmin?x=1", null);
                 Assert.Equal(302, redirect.Status);

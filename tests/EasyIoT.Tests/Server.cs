@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
@@ -51,13 +52,24 @@ namespace EasyIoT.Tests
             }
         }
 
+        private static readonly HashSet<int> _givenPorts = new HashSet<int>();
+
+        /// <summary>
+        /// A port that is free now and that no other test of this run has been given, since the
+        /// servers of tests running side by side bind theirs later.
+        /// </summary>
         public static int FreePort()
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
+            while (true)
+            {
+                var listener = new TcpListener(IPAddress.Loopback, 0);
+                listener.Start();
+                int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+                listener.Stop();
+                lock (_givenPorts)
+                    if (_givenPorts.Add(port))
+                        return port;
+            }
         }
 
         public string ConfigFile
@@ -78,11 +90,12 @@ namespace EasyIoT.Tests
         /// <summary>
         /// Starts the server on a terminal of its own (script(1)), since Mono sees Ctrl+C only on
         /// a terminal, and waits until it answers on its HTTP port. preload, when given, is
-        /// LD_PRELOADed into the server alone.
+        /// LD_PRELOADed into the server alone; configHome, when given, is its XDG_CONFIG_HOME.
         /// </summary>
-        public void Start(string preload = null)
+        public void Start(string preload = null, string configHome = null)
         {
-            string command = (preload == null ? "" : "LD_PRELOAD=" + preload + " ") + "exec mono EasyIoT.exe";
+            string command = (preload == null ? "" : "LD_PRELOAD=" + preload + " ") +
+                (configHome == null ? "" : "XDG_CONFIG_HOME=" + configHome + " ") + "exec mono EasyIoT.exe";
             var info = new ProcessStartInfo("script", "-qfec \"" + command + "\" /dev/null")
             {
                 WorkingDirectory = Dir,
