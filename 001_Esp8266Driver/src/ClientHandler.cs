@@ -22,6 +22,9 @@ namespace Esp8266Driver
         private readonly Esp8266 _driver;
         private readonly NetworkStream _stream;
         private readonly AutoResetEvent _sendSignal = new AutoResetEvent(false);
+        // Set when the read thread leaves its loop; StopRead waits on it rather than on
+        // Thread.Join, which can crash Mono when the thread ends during the join.
+        private readonly ManualResetEvent _readEnded = new ManualResetEvent(false);
         private Thread _readTask;
         private volatile bool _isRunning;
         private bool _stopped;
@@ -74,7 +77,7 @@ namespace Esp8266Driver
             }
             _socket.Close();
             if (_readTask != null && Thread.CurrentThread != _readTask)
-                _readTask.Join(1000);
+                _readEnded.WaitOne(1000);
             _driver.ClientList.Remove(this);
             if (NodeId != NO_NODE_ID)
                 call(() => _driver.DisconenctNode(NodeId));
@@ -120,6 +123,7 @@ namespace Esp8266Driver
                 if (_isRunning)
                     log(SystemLogger.Logger.LogLevel.Error, "Client read error: " + ex.Message);
             }
+            _readEnded.Set();
             StopRead();
         }
 

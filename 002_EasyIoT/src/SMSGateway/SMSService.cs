@@ -22,6 +22,9 @@ namespace SMSGateway
 
         private SerialPort _port;
         private Thread _readerTask;
+        // Set when the reader thread leaves its loop; Stop waits on it rather than on
+        // Thread.Join, which can crash Mono when the thread ends during the join.
+        private readonly ManualResetEvent _readerEnded = new ManualResetEvent(true);
         private volatile bool _isrunning;
 
         // one exchange with the modem at a time
@@ -80,6 +83,7 @@ namespace SMSGateway
             }
 
             _isrunning = true;
+            _readerEnded.Reset();
             _readerTask = new Thread(new ThreadStart(readerThread));
             _readerTask.IsBackground = true;
             _readerTask.Start();
@@ -108,7 +112,7 @@ namespace SMSGateway
 
             if (_readerTask != null)
             {
-                _readerTask.Join(2 * READ_TIMEOUT + 1000);
+                _readerEnded.WaitOne(2 * READ_TIMEOUT + 1000);
                 _readerTask = null;
             }
 
@@ -259,6 +263,7 @@ namespace SMSGateway
                     }
                 }
             }
+            _readerEnded.Set();
         }
 
         private void processLine(string line)
