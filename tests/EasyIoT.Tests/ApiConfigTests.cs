@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Net.Sockets;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -52,19 +51,6 @@ namespace EasyIoT.Tests
         private string Simple(string path, string body = null)
         {
             return Server.Simple(body == null ? _server.Get(path) : _server.Post(path, body));
-        }
-
-        private static bool Accepts(int port)
-        {
-            try
-            {
-                using (new TcpClient("127.0.0.1", port))
-                    return true;
-            }
-            catch (SocketException)
-            {
-                return false;
-            }
         }
 
         [Fact]
@@ -119,17 +105,17 @@ namespace EasyIoT.Tests
             Assert.Equal(port.ToString(), Simple("Config/Driver/Esp8266/SetPort/" + port));
             Assert.Equal("1", Simple("Config/Driver/Esp8266/SetIsEnabled/1"));
             Assert.Equal("1", Simple("Config/Driver/Esp8266/GetIsEnabled"));
-            Assert.True(Accepts(port));
+            Assert.True(Server.Accepts(port));
 
             // A new port restarts the gateway there and frees the old one.
             int newPort = Server.FreePort();
             Assert.Equal(newPort.ToString(), Simple("Config/Driver/Esp8266/SetPort/" + newPort));
-            Assert.True(Accepts(newPort));
-            Assert.False(Accepts(port));
+            Assert.True(Server.Accepts(newPort));
+            Assert.False(Server.Accepts(port));
             Assert.Equal("0", Simple("Config/Driver/Esp8266/SetIsEnabled/0"));
-            Assert.False(Accepts(newPort));
+            Assert.False(Server.Accepts(newPort));
             Assert.Equal("1", Simple("Config/Driver/Esp8266/SetIsEnabled/1"));
-            Assert.True(Accepts(newPort));
+            Assert.True(Server.Accepts(newPort));
             Assert.Equal("0", Simple("Config/Driver/Esp8266/SetIsEnabled/0"));
 
             Assert.Equal(newPort.ToString(), Simple("Config/Driver/Esp8266/GetPort/?_=123"));

@@ -77,7 +77,7 @@ namespace EasyIoT.Tests
                 Assert.Equal(moved.ToString(), _driver.SetPort(moved.ToString()));
                 Assert.True(a.Closed() && b.Closed());
             }
-            Assert.False(Node.CanConnect(port));
+            Assert.False(Server.Accepts(port));
             using (new Node(moved))
             {
             }
@@ -88,7 +88,7 @@ namespace EasyIoT.Tests
             Assert.Equal("0", loaded.GetDebugMode());
             Assert.Equal("0", _driver.SetIsEnabled("0"));
             Assert.Equal("0", _driver.GetIsEnabled());
-            Assert.False(Node.CanConnect(moved));
+            Assert.False(Server.Accepts(moved));
         }
 
         [Fact]
@@ -174,19 +174,6 @@ namespace EasyIoT.Tests
                     }
                 }
                 _stream = _client.GetStream();
-            }
-
-            public static bool CanConnect(int port)
-            {
-                try
-                {
-                    using (new TcpClient("127.0.0.1", port))
-                        return true;
-                }
-                catch (SocketException)
-                {
-                    return false;
-                }
             }
 
             public void Send(ushort sender, byte sensor, byte command, byte type, string payload = "")

@@ -72,6 +72,22 @@ namespace EasyIoT.Tests
             }
         }
 
+        /// <summary>
+        /// Whether something accepts connections on the port at 127.0.0.1.
+        /// </summary>
+        public static bool Accepts(int port)
+        {
+            try
+            {
+                using (new TcpClient("127.0.0.1", port))
+                    return true;
+            }
+            catch (SocketException)
+            {
+                return false;
+            }
+        }
+
         public string ConfigFile
         {
             get { return Path.Combine(Dir, "config", "systemconfig.xml"); }
@@ -112,15 +128,9 @@ namespace EasyIoT.Tests
             _process.BeginErrorReadLine();
             for (int i = 0; i < 300; i++)
             {
-                try
-                {
-                    using (var client = new TcpClient("127.0.0.1", Port))
-                        return;
-                }
-                catch (SocketException)
-                {
-                    Thread.Sleep(100);
-                }
+                if (Accepts(Port))
+                    return;
+                Thread.Sleep(100);
             }
             throw new Exception("server did not start: " + Log);
         }
