@@ -125,10 +125,13 @@ namespace EasyIoT.Tests
                     JsonConvert.SerializeObject(new { SourceCode = "public void Run()\n{\n    int x = \"text\";\n}\n" })).Body);
                 Assert.Equal(3, (int)errors.Single()["Line"]);
                 Assert.Equal("CS0029", (string)errors.Single()["ErrorNumber"]);
+                Assert.False((bool)JObject.Parse(s.Get(path + "List").Body)["CodeOk"]);
 
                 // Warnings are no errors.
                 Assert.Equal("[]", s.Post(path + "Update", JsonConvert.SerializeObject(new { SourceCode = "public void Run()\n{\n    int unused;\n}\n" })).Body);
-                Assert.Equal("[]", (string)JObject.Parse(s.Get(path + "List").Body)["Errors"]);
+                program = JObject.Parse(s.Get(path + "List").Body);
+                Assert.Equal("[]", (string)program["Errors"]);
+                Assert.True((bool)program["CodeOk"]);
                 Assert.True(File.Exists(Path.Combine(s.Dir, "programs", id + ".dll")));
 
                 Assert.Equal("1", Server.Simple(s.Get(path + "Delete")));
@@ -181,6 +184,13 @@ namespace EasyIoT.Tests
                 Assert.Equal(first, (string)program["LastOccurrence"]);
                 string next = (string)program["NextOccurrence"];
                 Assert.True(string.CompareOrdinal(next, first) > 0);
+
+                // Programs posted back through SaveAll keep their handler.
+                Assert.Equal("1", Server.Simple(s.Post("Config/AutomationGroup/SaveAll", s.Get("Config/AutomationGroup/List").Body)));
+                AutomationSteps.Switch(s, "N3S0", "ControlOff");
+                AutomationSteps.Switch(s, "N2S0", "ControlOff");
+                AutomationSteps.Switch(s, "N2S0", "ControlOn");
+                Assert.True(Server.WaitFor(() => AutomationSteps.Value(s, "N3S0") == "1", 5000));
 
                 Assert.Equal("0", Server.Simple(s.Get("Config/AutomationProgram/" + timed + "/SetEnabled/0")));
                 Assert.Equal("1", Server.Simple(s.Get("Config/AutomationProgram/" + deleted + "/Delete")));

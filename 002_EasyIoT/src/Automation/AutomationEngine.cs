@@ -73,12 +73,20 @@ namespace EasyIoT.Automation
                 log(Logger.LogLevel.Error, "", "Loading programs failed: " + e.Message);
             }
 
-            foreach (ProgramContainer program in allPrograms())
+            LoadPrograms(allPrograms());
+        }
+
+        /// <summary>
+        /// Gives programs read from the file or a request their service and compiled assembly,
+        /// and schedules them once the engine runs.
+        /// </summary>
+        public void LoadPrograms(List<ProgramContainer> programs)
+        {
+            foreach (ProgramContainer program in programs)
             {
                 program.SetService(_easyIoTService);
                 program.LoadAssembly();
-                program.LastOccurrence = "-";
-                program.NextOccurrence = "-";
+                AddToScheduler(program);
             }
         }
 

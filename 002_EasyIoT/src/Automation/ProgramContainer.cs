@@ -135,6 +135,7 @@ namespace EasyIoT.Automation
             }
             else
             {
+                CodeOk = false;
                 foreach (CompilerError err in results.Errors)
                 {
                     result.Add(new ProgramError { Line = err.Line - PROGRAM_OFFEST, Column = err.Column, ErrorMessage = err.ErrorText, ErrorNumber = err.ErrorNumber });

@@ -493,6 +493,7 @@ namespace EasyIoT.Service.Handler
 									{
 										groupFind.Programs.Clear();
 										groupFind.Programs = newGroups[i].Programs;
+										_easyIoTService.AutomationEngine.LoadPrograms(groupFind.Programs);
 									}
 								}
 								catch (Exception)
