@@ -104,10 +104,10 @@ namespace Esp8266Driver
         }
 
         /// <summary>
-        /// A value that does not parse leaves the port as it was and returns an empty string. A
-        /// parsed value above 65535 is stored as 65535. A running server is restarted so the new
-        /// port takes effect, and the lock keeps two concurrent port changes from interleaving the
-        /// restart.
+        /// A value that does not parse, or is below 1, leaves the port as it was and returns an
+        /// empty string. A parsed value above 65535 is stored as 65535. A running server is
+        /// restarted so the new port takes effect, and the lock keeps two concurrent port changes
+        /// from interleaving the restart.
         /// </summary>
         public string SetPort(string port)
         {
@@ -117,10 +117,10 @@ namespace Esp8266Driver
                 // This starting value is discarded: TryParse always overwrites p, with 0 when
                 // parsing fails.
                 int p = Settings.Port;
-                if (int.TryParse(port, out p))
+                if (int.TryParse(port, out p) && p > 0)
                 {
                     Settings.Port = p;
-                    // Only the upper bound is applied here. For example, "70000" becomes 65535.
+                    // The upper bound is applied here. For example, "70000" becomes 65535.
                     Settings.Port = Math.Min(Settings.Port, MAX_PORT);
                     if (_isRunning)
                     {
@@ -190,7 +190,7 @@ namespace Esp8266Driver
                 {
                     Domain = Domain,
                     Level = SystemLogger.Logger.LogLevel.Error,
-                    Description = ex.Message + "/n" + ex.StackTrace
+                    Description = ex.Message + "\n" + ex.StackTrace
                 });
             }
             return retVal;
@@ -226,7 +226,7 @@ namespace Esp8266Driver
                 {
                     Domain = Domain,
                     Level = SystemLogger.Logger.LogLevel.Error,
-                    Description = ex.Message + "/n" + ex.StackTrace
+                    Description = ex.Message + "\n" + ex.StackTrace
                 });
             }
         }
@@ -241,6 +241,12 @@ namespace Esp8266Driver
         /// </summary>
         private bool connect()
         {
+            // Enabling a running server keeps it as it is: a second worker could not bind the
+            // port.
+            if (_isRunning)
+            {
+                return true;
+            }
             if (Settings.DebugMode)
             {
                 SystemLogger.Logger.Instance.WriteToLog(new SystemLogger.LogEntry()
@@ -253,6 +259,7 @@ namespace Esp8266Driver
             // Set this before starting the threads because both loop on _isRunning and would exit
             // at once if it were still false.
             _isRunning = true;
+            _connected = true;
             // Same lock as addToSendQueue, so a clear cannot interleave with a command being
             // queued. Commands queued before a restart are dropped.
             lock (QueueSend)
@@ -280,6 +287,7 @@ namespace Esp8266Driver
             // Clearing the flag first lets the worker and cleaner loops end on their next check
             // before the waits below begin.
             _isRunning = false;
+            _connected = false;
 
             #region Destroy active clients.
 
@@ -432,7 +440,13 @@ namespace Esp8266Driver
                     Thread.Sleep(10);
                 }
             }
-            // This message is written even when all 5 attempts failed and listener is null.
+            // With all 5 attempts failed, the server counts as stopped, so the accept loop is
+            // skipped. This message is written even then.
+            if (listener == null)
+            {
+                _isRunning = false;
+                _connected = false;
+            }
             if (Settings.DebugMode)
             {
                 SystemLogger.Logger.Instance.WriteToLog(new SystemLogger.LogEntry()

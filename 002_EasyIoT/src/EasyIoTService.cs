@@ -459,6 +459,7 @@ namespace EasyIoT
         {
             // ------------------------ load system config ----------------------------------
 
+            _sysConfig = new SystemConfig();
             try
             {
                 XmlSerializer deserializer = new XmlSerializer(typeof(SystemConfig));
@@ -500,7 +501,7 @@ namespace EasyIoT
 
                 if (_sysConfig.SmsGateway.SMSCharRegex == null)
                 {
-                    _sysConfig.SmsGateway.SMSCharRegex = "[^A-Za-z0-9 \\r\\n@£$¥èéùìòÇØøÅåΔ_ΦΓΛΩΠΨΣΘΞÆæßÉ!\"#$%&amp;'()*+,\\-./:;&lt;=&gt;?¡ÄÖÑÜ§¿äöñüà^{}\\\\\\[~\\]|€]";
+                    _sysConfig.SmsGateway.SMSCharRegex = new SystemConfig().SmsGateway.SMSCharRegex;
                 }
                 if (_sysConfig.SmsGateway.BaudRate == 0)
                 {
@@ -807,9 +808,9 @@ namespace EasyIoT
                 {
 
 
-                    if (_recentEvents.Count > EVENT_QUEUE_SIZE)
+                    if (_recentEvents.Count >= EVENT_QUEUE_SIZE)
                     {
-                        _recentEvents.RemoveRange(0, _recentEvents.Count - EVENT_QUEUE_SIZE);
+                        _recentEvents.RemoveRange(0, _recentEvents.Count - EVENT_QUEUE_SIZE + 1);
                     }
 
                     _recentEvents.Add(e);

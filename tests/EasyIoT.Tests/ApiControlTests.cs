@@ -106,8 +106,7 @@ namespace EasyIoT.Tests
                     change["Domain"] + "/" + change["Address"] + "/" + change["Property"] + "/" + change["Value"]);
             }
 
-            // A browser reconnecting with the last id it saw gets what came after it only.
-            System.Threading.Thread.Sleep(2000);
+            // A browser reconnecting with the last id it saw gets what came after it only, even at once.
             Assert.Equal("1", Simple("Control/Module/Virtual/E1/ControlOff"));
             using (StreamReader stream = OpenStream(firstId))
             {
@@ -149,7 +148,7 @@ namespace EasyIoT.Tests
         [Fact]
         public void LoggedChangesAreChartedAndCleaningEmptiesTheHistory()
         {
-            string logged = "{\"Name\":\"Sensor.DimmerLevel\",\"Value\":\"0\",\"Description\":\"Level\",\"ChartSteps\":true,\"LogToDatabase\":true";
+            string logged = "{\"Name\":\"Sensor.DimmerLevel\",\"Value\":\"0\",\"Description\":\"Level \\\"1\\\"\",\"ChartSteps\":true,\"LogToDatabase\":true";
             AddModule("H1", 10, logged + "}");
             AddModule("H2", 10, logged + ",\"AvreageInterval\":5}");
             foreach (string level in new[] { "10", "20", "NaN" })
@@ -162,7 +161,7 @@ namespace EasyIoT.Tests
             foreach (string mode in new[] { "Day", "Week", "Month", "All" })
                 Assert.Equal(new[] { "10", "20", "30", "30" }, Chart("H1", mode));
             JObject chart = JObject.Parse(_server.Get("Control/Chart/Virtual/H1/Sensor.DimmerLevel/Week").Body);
-            Assert.Equal("H1 module,Level", (string)chart["label"]);
+            Assert.Equal("H1 module,Level \"1\"", (string)chart["label"]);
             Assert.True((bool)chart["lines"]["steps"]);
             // Averaged properties get no row per change: only the value at its update and now.
             Assert.Equal(new[] { "50", "50" }, Chart("H2", "Day"));

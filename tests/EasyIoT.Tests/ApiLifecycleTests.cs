@@ -61,7 +61,8 @@ namespace EasyIoT.Tests
                 Assert.Equal("0", Server.Simple(server.Post("Config/Webinterface/AddUser/bob", "other")));
                 Assert.Equal("0", Server.Simple(server.Get("Config/Webinterface/IsAdmin", "bob", "pw1")));
                 foreach (string adminCall in new[] { "Webinterface/UserList", "Webinterface/SetHttpPort/1",
-                    "Webinterface/AddUser/x", "General/SaveConfiguration", "Module/Update", "Group/Add" })
+                    "Webinterface/AddUser/x", "General/SaveConfiguration", "Module/Update", "Group/Add",
+                    "AutomationGroup/Add", "AutomationGroup/SaveAll", "AutomationProgram/1/Update", "Driver/Virtual/SetIsEnabled/1" })
                 {
                     Response denied = server.Post("Config/" + adminCall, "x", "bob", "pw1");
                     Assert.Equal(403, denied.Status);

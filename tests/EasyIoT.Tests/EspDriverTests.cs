@@ -68,6 +68,8 @@ namespace EasyIoT.Tests
             Assert.Equal("37602", _driver.GetPort());
             Assert.Equal("65535", _driver.SetPort("70000"));
             int port = Start();
+            Assert.Equal("1", _driver.SetIsEnabled("1"));
+            Thread.Sleep(500);
             Assert.Equal("1", _driver.GetIsEnabled());
             int moved = Server.FreePort();
             using (var a = new Node(port))
@@ -89,6 +91,20 @@ namespace EasyIoT.Tests
             Assert.Equal("0", _driver.SetIsEnabled("0"));
             Assert.Equal("0", _driver.GetIsEnabled());
             Assert.False(Server.Accepts(moved));
+
+            // A port that is taken: the gateway stops rather than retrying the accept.
+            var taken = new TcpListener(System.Net.IPAddress.Any, moved);
+            taken.Start();
+            try
+            {
+                Assert.Equal(moved.ToString(), _driver.SetPort(moved.ToString()));
+                _driver.SetIsEnabled("1");
+                Assert.True(Server.WaitFor(() => _driver.GetIsEnabled() == "0", 5000));
+            }
+            finally
+            {
+                taken.Stop();
+            }
         }
 
         [Fact]

@@ -41,7 +41,7 @@ namespace EasyIoT.Data
             SmsGateway.AlowedSender = "*";
             // The pattern is anchored with ^ and $, so one character outside the set fails the
             // whole message.
-            SmsGateway.SMSCharRegex = "^[A-Za-z0-9 \\r\\n@£$¥èéùìòÇØøÅåΔ_ΦΓΛΩΠΨΣΘΞÆæßÉ!\"#$%&amp;'()*+,\\-./:;&lt;=&gt;?¡ÄÖÑÜ§¿äöñüà^{}\\\\\\[~\\]|€]*$";
+            SmsGateway.SMSCharRegex = "^[A-Za-z0-9 \\r\\n@£$¥èéùìòÇØøÅåΔ_ΦΓΛΩΠΨΣΘΞÆæßÉ!\"#$%&'()*+,\\-./:;<=>?¡ÄÖÑÜ§¿äöñüà^{}\\\\\\[~\\]|€]*$";
         }
     }
 }

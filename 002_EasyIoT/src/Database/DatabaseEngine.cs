@@ -6,6 +6,7 @@ using System.Data.SQLite;
 using System.Threading;
 using EasyIoT.Data;
 using GenericDriver;
+using Newtonsoft.Json;
 
 namespace EasyIoT.Database
 {
@@ -25,6 +26,10 @@ namespace EasyIoT.Database
         /// signal cannot be lost.
         /// </summary>
         private object _writeLock = new object();
+        /// <summary>
+        /// Held by the worker's inserts and the chart queries, which share _dbConnection.
+        /// </summary>
+        private object _dbLock = new object();
         private Hashtable _domains = new Hashtable();
         private Hashtable _properties = new Hashtable();
         private Hashtable _addresses = new Hashtable();
@@ -76,6 +81,8 @@ namespace EasyIoT.Database
                     _domains.Add(item, reader.GetInt32(1));
                     continue;
                 }
+                reader.Close();
+                command.Dispose();
 
                 sql = "SELECT * FROM properties";
                 command = new SQLiteCommand(sql, _dbConnection);
@@ -87,6 +94,8 @@ namespace EasyIoT.Database
                     _properties.Add(item, reader.GetInt32(1));
                     continue;
                 }
+                reader.Close();
+                command.Dispose();
 
                 sql = "SELECT * FROM addresses";
                 command = new SQLiteCommand(sql, _dbConnection);
@@ -98,16 +107,19 @@ namespace EasyIoT.Database
                     _addresses.Add(item, reader.GetInt32(1));
                     continue;
                 }
+                reader.Close();
+                command.Dispose();
 
                 _writeWaitHandle = new ManualResetEvent(false);
                 _stopWaitHandle = new ManualResetEvent(false);
+                _waitHandles = new WaitHandle[] { _writeWaitHandle, _stopWaitHandle };
 
                 _workerTask = new Thread(workerThread);
                 _workerTask.Start();
 
                 _avregingTask = new Thread(avregingThread);
                 _avregingTask.Start();
-                result = false;
+                result = true;
             }
             catch (Exception)
             {
@@ -262,12 +274,12 @@ namespace EasyIoT.Database
                 return response.ToString();
 
             response.Append("{");
-            response.Append("\"label\": \"" + module.Description + "," + label + "\"");
-            response.Append(",\"domain\": \"" + domain + "\"");
-            response.Append(",\"address\": \"" + address + "\"");
+            response.Append("\"label\": " + JsonConvert.ToString(module.Description + "," + label));
+            response.Append(",\"domain\": " + JsonConvert.ToString(domain));
+            response.Append(",\"address\": " + JsonConvert.ToString(address));
 
-            response.Append(",\"property\": \"" + property + "\"");
-            response.Append(",\"mode\": \"" + mode + "\"");
+            response.Append(",\"property\": " + JsonConvert.ToString(property));
+            response.Append(",\"mode\": " + JsonConvert.ToString(mode));
 
             response.Append(",\"lines\": { \"steps\": " + steps.ToString().ToLower() + " }");
 
@@ -305,7 +317,7 @@ namespace EasyIoT.Database
                     databaseResponse.Append("[" + GetJavascriptTimestamp(parameter.UpdateTime) + ", " + parameter.Value.Replace(",", "") + "],");
                 }
             }
-            else
+            else lock (_dbLock)
             {
                 long logFromTimestamp = 0;
                 if (mode == "Day")
@@ -341,6 +353,8 @@ namespace EasyIoT.Database
                         if (reader[1].ToString() != "NaN")
                             databaseResponse.Append("[" + logFromTimestamp + ", " + reader[1] + "],");
                     }
+                    reader.Close();
+                    command.Dispose();
                 }
 
                 string sql2 = "SELECT timestamp, value FROM raw_values where " +
@@ -362,6 +376,8 @@ namespace EasyIoT.Database
                     if (reader2[1].ToString() != "NaN")
                         databaseResponse.Append("[" + reader2.GetInt64(0) + ", " + reader2[1] + "],");
                 }
+                reader2.Close();
+                command2.Dispose();
             }
 
             // The current value at now always closes the series. This guarantees at least one
@@ -509,6 +525,7 @@ namespace EasyIoT.Database
 
                     if (ev != null)
                     {
+                        lock (_dbLock)
                         {
                             float value = 0;
                             if (float.TryParse(ev.ChangeData.Value, out value))

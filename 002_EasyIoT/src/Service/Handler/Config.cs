@@ -53,22 +53,22 @@ namespace EasyIoT.Service.Handler
 
 									foreach (Module module in Modules.Instance.ModuleList)
 									{
-										response = response + "{\"Address\":\"" + module.Address + "\",\"Description\":\"" +
-										module.Description + "\",\"DeviceType\":\"" +
-											module.DeviceType + "\",\"Domain\":\"" + 
-										                           module.Domain + "\",\"Properties\":[ ";
+										response = response + "{\"Address\":" + JsonConvert.ToString(module.Address) + ",\"Description\":" +
+										JsonConvert.ToString(module.Description) + ",\"DeviceType\":\"" +
+											module.DeviceType + "\",\"Domain\":" + 
+										                           JsonConvert.ToString(module.Domain) + ",\"Properties\":[ ";
 
 										foreach (ModuleParameter p in module.Properties)
 										{
-											response = response + "{\"Name\":\"" + p.Name +
-												"\",\"Description\":\"" + p.Description +
-												"\",\"Unit\":\"" + p.Unit +
-												"\",\"AvreageInterval\":\"" + p.AvreageInterval +
+											response = response + "{\"Name\":" + JsonConvert.ToString(p.Name) +
+												",\"Description\":" + JsonConvert.ToString(p.Description) +
+												",\"Unit\":" + JsonConvert.ToString(p.Unit) +
+												",\"AvreageInterval\":\"" + p.AvreageInterval +
 												"\",\"LogToDatabase\":\"" + (p.LogToDatabase ? "true" : "false") +
 												"\",\"ChartSteps\":\"" + (p.ChartSteps ? "true" : "false") +
 												"\",\"DisableUINotification\":\"" + (p.DisableUINotification ? "true" : "false") +
 												"\",\"UpdateTime\":\"" + (p.UpdateTime.ToString("u").Replace(" ", "T")) +
-												"\",\"Value\":\"" + p.Value + "\"},";
+												"\",\"Value\":" + JsonConvert.ToString(p.Value) + "},";
 										}
 
 										response = response.Substring(0, response.Length - 1) + "]},";
@@ -248,12 +248,12 @@ namespace EasyIoT.Service.Handler
 							
 							foreach (Group group in _easyIoTService.Groups)
 							{
-								response = response + "{\"GroupName\":\"" + group.GroupName + "\",\"Modules\":[ ";
+								response = response + "{\"GroupName\":" + JsonConvert.ToString(group.GroupName) + ",\"Modules\":[ ";
 								
 								foreach (Module module in group.Modules)
 								{
-									response = response + "{\"Domain\":\"" + 
-										module.Domain + "\",\"Address\":\"" +module.Address + "\"},";
+									response = response + "{\"Domain\":" + 
+										JsonConvert.ToString(module.Domain) + ",\"Address\":" + JsonConvert.ToString(module.Address) + "},";
 								}
 								
 								response = response.Substring(0, response.Length - 1) + "]},";
@@ -404,6 +404,7 @@ namespace EasyIoT.Service.Handler
 							StreamReader inputCommandStreamDel  = new StreamReader(webContext.Context.Request.InputStream);
 							string groupName = inputCommandStreamDel.ReadToEnd();
 							Group deleteGroup = null;
+							bool groupsSaved = true;
 							
 							try
 							{
@@ -413,12 +414,12 @@ namespace EasyIoT.Service.Handler
 								if (deleteGroup != null)
 								{
 									_easyIoTService.Groups.Remove(deleteGroup);
-									_easyIoTService.SaveGroups();
+									groupsSaved = _easyIoTService.SaveGroups();
 								}
 							}
 							catch{}
 							
-							response = JsonHelper.GetSimpleResponse("1");
+							response = JsonHelper.GetSimpleResponse(groupsSaved ? "1" : "0");
 							
 							webContext.Context.Response.ContentType = "application/json";
 							webContext.Context.Response.ContentEncoding = Encoding.UTF8;
@@ -447,6 +448,13 @@ namespace EasyIoT.Service.Handler
 							
 							break;
 						case "Add":
+							//Check user role.
+							if (_easyIoTService.IsAdmin(webContext) == false)
+							{
+								retVal = true;
+								break;
+							}
+
 							string inputCommandAdd = new StreamReader(webContext.Context.Request.InputStream).ReadToEnd();
 
 							if(inputCommandAdd != string.Empty)
@@ -475,6 +483,13 @@ namespace EasyIoT.Service.Handler
 						
 							break;						
 						case "SaveAll":
+							//Check user role.
+							if (_easyIoTService.IsAdmin(webContext) == false)
+							{
+								retVal = true;
+								break;
+							}
+
 							string responseGroup;
 							
 							StreamReader saveGroupInputCommandStream = new StreamReader(webContext.Context.Request.InputStream);
@@ -642,6 +657,12 @@ public void Run()
 						break;
 					//Configuration by program Id.
 					case "AutomationProgram":
+						//Check user role; any user may list a program.
+						if (webContext.getUrlLevel(5) != "List" && _easyIoTService.IsAdmin(webContext) == false)
+						{
+							retVal = true;
+							break;
+						}
 							int programId = 0;
 						int.TryParse(webContext.getUrlLevel(4), out programId);
 							ProgramContainer selectProgram = _easyIoTService.AutomationEngine.GetProgramById(programId);
@@ -1293,6 +1314,12 @@ public void Run()
 						break;
 					//Driver administration.
 					case "Driver":
+						//Check user role.
+						if (_easyIoTService.IsAdmin(webContext) == false)
+						{
+							retVal = true;
+							break;
+						}
 						string driver = webContext.getUrlLevel(4);
 						string command = webContext.getUrlLevel(5);
 						string value1 = webContext.getUrlLevel(6);

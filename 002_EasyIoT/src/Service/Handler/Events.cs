@@ -48,7 +48,7 @@ namespace EasyIoT.Service.Handler
 
                         // A line starting with ':' is an event-stream comment that clients ignore,
                         // so this 2048-space padding for MSIE clients carries no data.
-                        if (webContext.Context.Request.UserAgent.Contains("MSIE"))
+                        if (webContext.Context.Request.UserAgent != null && webContext.Context.Request.UserAgent.Contains("MSIE"))
                         {
                             string preBuffer = ":" + new string(' ', 2048) + "\n";
                             byte[] bufferBytes = Encoding.UTF8.GetBytes(preBuffer);
@@ -78,16 +78,10 @@ namespace EasyIoT.Service.Handler
                         // behaves like no id.
                         if (lastEventId != null && lastEventId != "" && double.TryParse(lastEventId, out lastTimeStamp))
                         {
-                            DateTime sometime, startOfTheEpoch;
-
-                            startOfTheEpoch = new DateTime(1970, 1, 1, 0, 0, 0);
-                            lastTimeStamp = Math.Round(lastTimeStamp / 1000.0);
-
-                            sometime = startOfTheEpoch.AddSeconds(Math.Round(lastTimeStamp / 1000.0));
-                            sometime = sometime.AddSeconds(1.0);
-
-                            TimeSpan span = sometime - new DateTime(1970, 1, 1, 0, 0, 0);
-                            lastTimeStamp = span.TotalMilliseconds;
+                            // The id is the event's time in microseconds, written with 15
+                            // significant digits, so it lies within 5 µs of that time. Resuming
+                            // 5 µs after it leaves out the event the id names and no later one.
+                            lastTimeStamp = lastTimeStamp / 1000.0 + 0.005;
                         }
 
                         // With no usable resume point, streaming starts from now, and older events
