@@ -11,7 +11,7 @@ using System.Xml.Linq;
 namespace EasyIoT.Tests
 {
     /// <summary>
-    /// Runs the built server (002_EasyIoT's output) with mono in a folder of its own, on free
+    /// Runs the built server (EasyIoT's output) with mono in a folder of its own, on free
     /// ports, and talks to it over HTTP as a user does.
     /// </summary>
     public class Server : IDisposable
@@ -48,7 +48,7 @@ namespace EasyIoT.Tests
             get
             {
                 string configuration = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory).Parent.Name;
-                return Path.Combine(RepoRoot, "002_EasyIoT", "bin", configuration, "net48");
+                return Path.Combine(RepoRoot, "EasyIoT", "bin", configuration, "net48");
             }
         }
 
