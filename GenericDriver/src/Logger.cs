@@ -24,8 +24,7 @@ namespace SystemLogger
             Error,
             Warning,
             Info,
-            InternalEvent,
-            ERROR = Error
+            InternalEvent
         }
 
         private static readonly Logger _instance = new Logger();

@@ -62,7 +62,7 @@ namespace EasyIoT.Tests
         public void LoggerWritesToItsFileAndIgnoresWritesAfterClose()
         {
             Logger.Instance.OpenLog();
-            Logger.Instance.WriteToLog(new LogEntry { Domain = "GenericDriverTests", Level = Logger.LogLevel.ERROR, Description = "open" });
+            Logger.Instance.WriteToLog(new LogEntry { Domain = "GenericDriverTests", Level = Logger.LogLevel.Error, Description = "open" });
             Logger.Instance.CloseLog();
             Logger.Instance.WriteToLog(new LogEntry { Domain = "GenericDriverTests", Level = Logger.LogLevel.Info, Description = "closed" });
             string text = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "log", "easyiot.log"));

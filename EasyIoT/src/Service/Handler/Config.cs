@@ -1382,21 +1382,21 @@ public void Run()
 									{
 										//Log error
 										Logger.Instance.WriteToLog(new LogEntry()
-										                           {Domain = driver, Level = Logger.LogLevel.ERROR, Description = "Error processig web command. Domain:"+driver+", command:"+command+", value:"+value1}); 
+										                           {Domain = driver, Level = Logger.LogLevel.Error, Description = "Error processig web command. Domain:"+driver+", command:"+command+", value:"+value1}); 
 									}
 								}
 								catch (Exception e)
 								{
 									//Log error
 									Logger.Instance.WriteToLog(new LogEntry()
-									                           {Domain = driver, Level = Logger.LogLevel.ERROR, Description = "Error processig web command. Domain:"+driver+", command:"+command+", value:"+value1+e.Message}); 
+									                           {Domain = driver, Level = Logger.LogLevel.Error, Description = "Error processig web command. Domain:"+driver+", command:"+command+", value:"+value1+e.Message}); 
 								}
 							}
 							else
 							{
 								//Log error
 								Logger.Instance.WriteToLog(new LogEntry()
-								                           {Domain = driver, Level = Logger.LogLevel.ERROR, Description = "Error processig web command. Domain:"+driver+", command:"+command+", value:"+value1}); 
+								                           {Domain = driver, Level = Logger.LogLevel.Error, Description = "Error processig web command. Domain:"+driver+", command:"+command+", value:"+value1}); 
 							}
 							
 							//Create Response. Match with smart home request.
@@ -1416,7 +1416,7 @@ public void Run()
 			catch(Exception e)
 			{
 				Logger.Instance.WriteToLog(new LogEntry()
-				                           {Domain = "EasyIoTWebinterface", Level = Logger.LogLevel.ERROR, Description = "Error processig config web command."+e.Message});	
+				                           {Domain = "EasyIoTWebinterface", Level = Logger.LogLevel.Error, Description = "Error processig config web command."+e.Message});	
 			}
 
             return retVal;
