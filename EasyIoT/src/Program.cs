@@ -17,8 +17,6 @@ namespace EasyIoT
         {
             Console.OutputEncoding = System.Text.Encoding.UTF8;
 
-            var os = Environment.OSVersion;
-
             // The handler does not set e.Cancel, so the process terminates after Ctrl+C once
             // ShutDown returns.
             Console.CancelKeyPress += new ConsoleCancelEventHandler(Console_CancelKeyPress);

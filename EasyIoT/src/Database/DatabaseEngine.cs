@@ -73,13 +73,11 @@ namespace EasyIoT.Database
                 var reader = command.ExecuteReader();
                 while (reader.Read())
                 {
-                    object key = reader["domainid"];
                     var item = reader["domain"];
                     // Column 1 is the id column (schema: id, domainid, domain), so a row (1, 5,
                     // "x") maps "x" to 5. A duplicate name makes Add throw into the catch, and the
                     // threads are then not started.
                     _domains.Add(item, reader.GetInt32(1));
-                    continue;
                 }
                 reader.Close();
                 command.Dispose();
@@ -89,10 +87,8 @@ namespace EasyIoT.Database
                 reader = command.ExecuteReader();
                 while (reader.Read())
                 {
-                    object key = reader["propertyid"];
                     var item = reader["property"];
                     _properties.Add(item, reader.GetInt32(1));
-                    continue;
                 }
                 reader.Close();
                 command.Dispose();
@@ -102,10 +98,8 @@ namespace EasyIoT.Database
                 reader = command.ExecuteReader();
                 while (reader.Read())
                 {
-                    object key = reader["addressid"];
                     var item = reader["address"];
                     _addresses.Add(item, reader.GetInt32(1));
-                    continue;
                 }
                 reader.Close();
                 command.Dispose();
@@ -454,7 +448,7 @@ namespace EasyIoT.Database
                                             }
                                             if (measurmentCount > 0)
                                             {
-                                                measurmentSum = measurmentSum / (float)measurmentCount;
+                                                measurmentSum = measurmentSum / measurmentCount;
                                             }
 
                                             // The newest sample stays as the first sample of the

@@ -62,8 +62,6 @@ namespace EasyIoT.Service.Handler
                         webContext.Context.Response.OutputStream.Write(reconnect, 0, reconnect.Length);
                         webContext.Context.Response.OutputStream.Flush();
 
-                        var userAgent = webContext.Context.Request.UserAgent;
-
                         double lastTimeStamp = 0.0;
                         // A reconnecting browser sends the last id it saw in this header; the
                         // lastEventId query parameter is the fallback.
