@@ -13,7 +13,7 @@ namespace Esp8266Driver
     /// </summary>
     public class ClientHandler
     {
-        private const ushort NO_NODE_ID = 65535;
+        internal const ushort NO_NODE_ID = 65535;
         private const int TIMEOUT_SECONDS = 120;
         private const int POLL_MICROSECONDS = 20000;
         private const int IO_TIMEOUT_MS = 5000;

@@ -114,9 +114,7 @@ namespace Esp8266Driver
             string retVal = "";
             lock (this)
             {
-                // This starting value is discarded: TryParse always overwrites p, with 0 when
-                // parsing fails.
-                int p = Settings.Port;
+                int p;
                 if (int.TryParse(port, out p) && p > 0)
                 {
                     Settings.Port = p;
@@ -495,9 +493,9 @@ namespace Esp8266Driver
         public ushort GetNewNodeId()
         {
             if (InclusionMode == false)
-                return MAX_PORT;
+                return ClientHandler.NO_NODE_ID;
             ushort newNodeId = 1;
-            while (newNodeId < MAX_PORT)
+            while (newNodeId < ClientHandler.NO_NODE_ID)
             {
                 // This reads the node number between the leading character and "S" of each
                 // address. For "N12S3" that is "12".
@@ -567,18 +565,18 @@ namespace Esp8266Driver
                 // This assumes "N" is the first character: the node part always starts at index 1,
                 // whatever n is.
                 string node = address.Substring(1, s - 1);
-                string sensorid = address.Substring(s + 1, address.Length - s - 1);
+                string sensorPart = address.Substring(s + 1, address.Length - s - 1);
 
-                ushort nodinid = 0;
-                byte senin = 0;
+                ushort nodeId = 0;
+                byte sensorId = 0;
                 // TryParse yields 0 for a part that does not fit. A node above 65535 or a sensor
                 // above 255 therefore becomes id 0.
-                ushort.TryParse(node, out nodinid);
-                byte.TryParse(sensorid, out senin);
+                ushort.TryParse(node, out nodeId);
+                byte.TryParse(sensorPart, out sensorId);
                 sensor = new Sensor()
                 {
-                    NodeId = nodinid,
-                    SensorId = senin
+                    NodeId = nodeId,
+                    SensorId = sensorId
                 };
             }
             return sensor;
