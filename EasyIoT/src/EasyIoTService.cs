@@ -231,24 +231,24 @@ namespace EasyIoT
                 _smsService.Start();
             }
 
-			IntPtr pr = MySensorsDriver.RF24_wrap.new_RF24_2(/*p_ce*/ 25, /*p_cs*/ 8, /*p_channel*/32);
-			MySensorsDriver.RF24_wrap.RF24_begin(pr);
-			MySensorsDriver.RF24_wrap.delete_RF24(pr);
+			IntPtr radio = MySensorsDriver.RF24_wrap.new_RF24_2(/*p_ce*/ 25, /*p_cs*/ 8, /*p_channel*/32);
+			MySensorsDriver.RF24_wrap.RF24_begin(radio);
+			MySensorsDriver.RF24_wrap.delete_RF24(radio);
             
             // update startup drivers
             foreach (Driver drv in _sysConfig.Drivers)
             {
-                DriverInterface tmp = _driverInstanes.Find(d => d.Domain == drv.Domain);
+                DriverInterface driverInstance = _driverInstanes.Find(d => d.Domain == drv.Domain);
 
-                if (tmp != null)
+                if (driverInstance != null)
                 {
                     if (drv.Enabled)
                     {
-                        tmp.SetIsEnabled("1");
+                        driverInstance.SetIsEnabled("1");
                     }
                     else
                     {
-                        tmp.SetIsEnabled("0");
+                        driverInstance.SetIsEnabled("0");
                     }
                 }
             }
@@ -531,11 +531,11 @@ namespace EasyIoT
                 // just in case save enable state
                 foreach (Driver drv in _sysConfig.Drivers)
                 {
-                    DriverInterface tmp = _driverInstanes.Find(d => d.Domain == drv.Domain);
+                    DriverInterface driverInstance = _driverInstanes.Find(d => d.Domain == drv.Domain);
 
-                    if (tmp != null)
+                    if (driverInstance != null)
                     {
-                        if (tmp.GetIsEnabled() == "1")
+                        if (driverInstance.GetIsEnabled() == "1")
                         {
                             drv.Enabled = true;
                         }
@@ -778,10 +778,10 @@ namespace EasyIoT
             if (webContext.User.RoleId != 1)
             {
                 webContext.Context.Response.StatusCode = 403;
-                string respo = JsonHelper.GetSimpleResponse("1");
+                string response = JsonHelper.GetSimpleResponse("1");
                 webContext.Context.Response.ContentType = "application/json";
                 webContext.Context.Response.ContentEncoding = Encoding.UTF8;
-                WebGateway.WebUtility.WriteStringToContext(webContext.Context, respo);
+                WebGateway.WebUtility.WriteStringToContext(webContext.Context, response);
                 ret = false;
             }
 

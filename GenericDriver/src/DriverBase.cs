@@ -16,42 +16,42 @@ namespace GenericDriver
 
         public virtual string ControlOn(string address)
         {
-            string r = "";
+            string retVal = "";
 
             // A module matches only when both its domain and its address equal this driver's, so a
             // driver never queues for another domain's module.
-            Module s = Modules.Instance.ModuleList.Find(
+            Module module = Modules.Instance.ModuleList.Find(
                 delegate(Module mc)
                 {
                     return ((mc.Domain == this.Domain) && (mc.Address == address));
                 });
 
-            if (s != null)
+            if (module != null)
             {
                 addToSendQueue(new DriverPropertyChangedData() { Domain = this.Domain, Address = address, Property = "Sensor.DigitalValue", Value = "1" });
-                r = "1";
+                retVal = "1";
             }
-            return r;
+            return retVal;
         }
 
         public virtual string ControlOff(string address)
         {
             // When no module matches, this returns "0", while ControlOn and ControlLevel return an
             // empty string in that case; "1" still means the command was queued.
-            string r = "0";
-            Module s = Modules.Instance.ModuleList.Find(
+            string retVal = "0";
+            Module module = Modules.Instance.ModuleList.Find(
                 delegate(Module mc)
                 {
                     return ((mc.Domain == this.Domain) && (mc.Address == address));
                 });
 
-            if (s != null)
+            if (module != null)
             {
                 addToSendQueue(new DriverPropertyChangedData() { Domain = this.Domain, Address = address, Property = "Sensor.DigitalValue", Value = "0" });
-                r = "1";
+                retVal = "1";
             }
 
-            return r;
+            return retVal;
         }
 
         /// <summary>
@@ -60,41 +60,41 @@ namespace GenericDriver
         /// </summary>
         public virtual string ControlLevel(string address, string value)
         {
-            string r = string.Empty;
+            string retVal = string.Empty;
 
-            Module s = Modules.Instance.ModuleList.Find(
+            Module module = Modules.Instance.ModuleList.Find(
                 delegate(Module mc)
                 {
                     return ((mc.Domain == this.Domain) && (mc.Address == address));
                 });
 
-            if (s != null)
+            if (module != null)
             {
-                if (s.DeviceType == Module.DeviceTypes.S_ANALOG_OUTPUT)
+                if (module.DeviceType == Module.DeviceTypes.S_ANALOG_OUTPUT)
                 {
                     addToSendQueue(new DriverPropertyChangedData() { Domain = this.Domain, Address = address, Property = "Sensor.AnalogValue", Value = value });
-                    r = "1";
+                    retVal = "1";
                 }
-                else if (s.DeviceType == Module.DeviceTypes.S_TEMP_AO)
+                else if (module.DeviceType == Module.DeviceTypes.S_TEMP_AO)
                 {
                     addToSendQueue(new DriverPropertyChangedData() { Domain = this.Domain, Address = address, Property = "Sensor.Temperature", Value = value });
-                    r = "1";
+                    retVal = "1";
                 }
-                else if (s.DeviceType == Module.DeviceTypes.S_HUM_AO)
+                else if (module.DeviceType == Module.DeviceTypes.S_HUM_AO)
                 {
                     addToSendQueue(new DriverPropertyChangedData() { Domain = this.Domain, Address = address, Property = "Sensor.Humidity", Value = value });
-                    r = "1";
+                    retVal = "1";
                 }
-                else if (s.DeviceType == Module.DeviceTypes.S_DIMMER)
+                else if (module.DeviceType == Module.DeviceTypes.S_DIMMER)
                 {
                     addToSendQueue(new DriverPropertyChangedData() { Domain = this.Domain, Address = address, Property = "Sensor.DimmerLevel", Value = value });
-                    r = "1";
+                    retVal = "1";
                 }
             }
 
             // Empty when the module is missing or its device type is none of the four handled
             // kinds, so nothing was queued.
-            return r;
+            return retVal;
         }
     }
 

@@ -435,12 +435,12 @@ namespace EasyIoT.Database
                                         {
                                             float measurmentSum = 0;
                                             int measurmentCount = 0;
-                                            foreach (var mm in property.Measurments)
+                                            foreach (var sample in property.Measurments)
                                             {
                                                 float measurment = 0;
                                                 // Samples that do not parse are skipped. If none
                                                 // parse, the written average is 0.
-                                                if (float.TryParse(mm, out measurment))
+                                                if (float.TryParse(sample, out measurment))
                                                 {
                                                     measurmentSum += measurment;
                                                     measurmentCount++;
@@ -536,9 +536,9 @@ namespace EasyIoT.Database
                                 catch (Exception)
                                 {
                                     int maxDomain = 0;
-                                    foreach (DictionaryEntry key in _domains)
+                                    foreach (DictionaryEntry entry in _domains)
                                     {
-                                        maxDomain = Math.Max(maxDomain, (int)key.Value);
+                                        maxDomain = Math.Max(maxDomain, (int)entry.Value);
                                     }
                                     maxDomain = maxDomain + 1;
                                     _domains.Add(ev.Module.Domain, maxDomain);
@@ -557,9 +557,9 @@ namespace EasyIoT.Database
                                 catch
                                 {
                                     int maxProperty = 0;
-                                    foreach (DictionaryEntry key in _properties)
+                                    foreach (DictionaryEntry entry in _properties)
                                     {
-                                        maxProperty = Math.Max(maxProperty, (int)key.Value);
+                                        maxProperty = Math.Max(maxProperty, (int)entry.Value);
                                     }
                                     maxProperty = maxProperty + 1;
                                     _properties.Add(ev.Parameter.Name, maxProperty);
@@ -578,9 +578,9 @@ namespace EasyIoT.Database
                                 catch
                                 {
                                     int maxAddress = 0;
-                                    foreach (DictionaryEntry key in _addresses)
+                                    foreach (DictionaryEntry entry in _addresses)
                                     {
-                                        maxAddress = Math.Max(maxAddress, (int)key.Value);
+                                        maxAddress = Math.Max(maxAddress, (int)entry.Value);
                                     }
                                     maxAddress = maxAddress + 1;
                                     _addresses.Add(ev.Module.Address, maxAddress);
