@@ -99,8 +99,8 @@ namespace EasyIoT.Automation
         public List<ProgramError> CSharpCompile()
         {
             List<ProgramError> result = new List<ProgramError>();
-            // Clears the instance before compiling, so at line 867 programDomain is already null
-            // and the freshly moved file is not deleted.
+            // Clears the instance before compiling, so when AppAssembly is set after the compile
+            // programDomain is already null and the freshly moved file is not deleted.
             AppAssembly = null;
 
             if (!System.IO.Directory.Exists(System.IO.Path.GetDirectoryName(AssemblyFile)))
@@ -109,7 +109,7 @@ namespace EasyIoT.Automation
             }
 
             string atTemp = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "programs");
-            atTemp = System.IO.Path.Combine(atTemp, "" + Guid.NewGuid().ToString() + ".dll");
+            atTemp = System.IO.Path.Combine(atTemp, Guid.NewGuid().ToString() + ".dll");
             CompilerResults results = CSharpCodeGenerator.CompileScript(this.SourceCode, atTemp);
             try
             {
